@@ -15,7 +15,7 @@ using Unity.Collections;
 using UnityEngine;
 namespace Unity.Netcode {
 public enum NetworkDelivery {ReliableSequenced}
-public sealed class NetworkClient {public ulong ClientId;}
+public sealed class NetworkClient {}
 public sealed class NetworkManager : MonoBehaviour {
  public const ulong ServerClientId=0; public static NetworkManager Singleton{get;private set;}
  public bool IsListening{get;private set;} public bool IsServer{get;private set;} public bool IsConnectedClient{get;private set;} public ulong LocalClientId{get;private set;}
@@ -24,13 +24,13 @@ public sealed class NetworkManager : MonoBehaviour {
  readonly ConcurrentQueue<Action> inbox=new ConcurrentQueue<Action>(); readonly Dictionary<ulong,NetworkStream> links=new Dictionary<ulong,NetworkStream>(); TcpListener listener;
  void Awake(){Singleton=this;}
  /// <summary>With no port the host opens none, as the game's single player does.</summary>
- public bool StartHost(int port=0){Begin(true,ServerClientId);ConnectedClients[ServerClientId]=new NetworkClient{ClientId=ServerClientId};
+ public bool StartHost(int port=0){Begin(true,ServerClientId);ConnectedClients[ServerClientId]=new NetworkClient();
   if(port>0){listener=new TcpListener(IPAddress.Loopback,port);listener.Start();new Thread(Accept){IsBackground=true}.Start();}return true;}
  public bool StartClient(int port){TcpClient tcp=new TcpClient{NoDelay=true};tcp.Connect(IPAddress.Loopback,port);NetworkStream stream=tcp.GetStream();
   Begin(false,new BinaryReader(stream).ReadUInt64());links[ServerClientId]=stream;Listen(ServerClientId,stream);return true;}
  void Begin(bool server,ulong id){IsServer=server;LocalClientId=id;IsListening=IsConnectedClient=true;CustomMessagingManager=new CustomMessagingManager(this);}
  void Accept(){try{for(ulong next=1;;next++){ulong id=next;TcpClient tcp=listener.AcceptTcpClient();tcp.NoDelay=true;NetworkStream stream=tcp.GetStream();new BinaryWriter(stream).Write(id);
-   inbox.Enqueue(()=>{links[id]=stream;ConnectedClients[id]=new NetworkClient{ClientId=id};OnClientConnectedCallback?.Invoke(id);});Listen(id,stream);}}catch(Exception){}}
+   inbox.Enqueue(()=>{links[id]=stream;ConnectedClients[id]=new NetworkClient();OnClientConnectedCallback?.Invoke(id);});Listen(id,stream);}}catch(Exception){}}
  void Listen(ulong id,NetworkStream stream){new Thread(()=>{BinaryReader reader=new BinaryReader(stream);
   try{while(true){string name=reader.ReadString();byte[] data=reader.ReadBytes(reader.ReadInt32());inbox.Enqueue(()=>CustomMessagingManager?.Deliver(name,id,data));}}catch(Exception){}inbox.Enqueue(()=>Drop(id));}){IsBackground=true}.Start();}
  void Drop(ulong id){if(!links.Remove(id,out NetworkStream stream))return;stream.Dispose();if(IsServer)ConnectedClients.Remove(id);else IsConnectedClient=false;OnClientDisconnectCallback?.Invoke(IsServer?id:LocalClientId);}
