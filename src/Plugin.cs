@@ -78,11 +78,11 @@ internal static class PassiveDepletionPatch {
  /// because the target is static. The copied instruction keeps its labels.
  /// </summary>
  internal static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> source){
-  MethodInfo add=AccessTools.Method(typeof(PlayerGaugesHandler),"AddHealth",new Type[]{typeof(float)});
+  MethodInfo health=AccessTools.Method(typeof(PlayerGaugesHandler),"AddHealth",new Type[]{typeof(float)});
   MethodInfo water=AccessTools.Method(typeof(PlayerGaugesHandler),"AddWater",new Type[]{typeof(float)});
   var result=new List<CodeInstruction>();int h=0,w=0;
   foreach(CodeInstruction original in source){var ins=new CodeInstruction(original);
-   if(ins.Calls(add)){ins.opcode=OpCodes.Call;ins.operand=AccessTools.Method(typeof(PassiveDepletionPatch),nameof(ApplyHunger));h++;}
+   if(ins.Calls(health)){ins.opcode=OpCodes.Call;ins.operand=AccessTools.Method(typeof(PassiveDepletionPatch),nameof(ApplyHunger));h++;}
    else if(ins.Calls(water)){ins.opcode=OpCodes.Call;ins.operand=AccessTools.Method(typeof(PassiveDepletionPatch),nameof(ApplyThirst));w++;}
    result.Add(ins);}
   // Patching aborts unless exactly one of each call was found.
